@@ -22,7 +22,7 @@ namespace Bootstrapper_Executor
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string json = await client.GetStringAsync("https://versions.example/raw/version.json");
+                    string json = await client.GetStringAsync(Environment.GetEnvironmentVariable("VERSION_URL") ?? "https://versions.example/raw/version.json");
                     dynamic data = JsonConvert.DeserializeObject(json);
                     string latestVersion = data.SoftwareVersion;
 
@@ -65,7 +65,7 @@ namespace Bootstrapper_Executor
         }
         private async void Form1_LoadAsync(object sender, EventArgs e)
         {
-            bool versioncheck = await CheckVersion();
+            versionCheck = await CheckVersion();
             if (!versionCheck) return;
         }
     }
